@@ -36,8 +36,7 @@ namespace Garverel.Reader.Core
 
             if (ids == null)
             {
-                // The message names "hardware-ids" although the key read is "garverel-reader-ids".
-                throw new InvalidOperationException("Configuration property \"hardware-ids\" is not defined.");
+                throw new InvalidOperationException("Configuration property \"garverel-reader-ids\" is not defined.");
             }
 
             return new ReaderDiscoveryService(new PnpDeviceFinder(), ids);

@@ -1,6 +1,7 @@
 namespace Garverel.Reader.Core.Builders
 {
     using Communication;
+    using Communication.Operations;
     using Communication.Portation;
     using Facades;
     using Wrapers;

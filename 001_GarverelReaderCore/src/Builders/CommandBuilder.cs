@@ -13,7 +13,7 @@ namespace Garverel.Reader.Core.Builders
         /// </summary>
         public IPacket CreateCommand(byte instructionCode, byte address)
         {
-            var bytes = new []
+            var bytes = new byte[]
             {
                 CardReaderConstants.SyncByte,
                 address,
@@ -33,7 +33,7 @@ namespace Garverel.Reader.Core.Builders
         /// </summary>
         public IPacket CreateCommand(InstructionCode instructionCode, byte address)
         {
-            var bytes = new[]
+            var bytes = new byte[]
             {
                 CardReaderConstants.SyncByte,
                 address,
