@@ -74,7 +74,7 @@ namespace Ninject.Syntax
 
 namespace Ninject
 {
-    public sealed class StandardKernel : IDisposable
+    public sealed class StandardKernel
     {
         private readonly ServiceProvider _provider;
 
@@ -92,11 +92,6 @@ namespace Ninject
         public T Get<T>()
         {
             return _provider.GetRequiredService<T>();
-        }
-
-        public void Dispose()
-        {
-            _provider.Dispose();
         }
 
         internal sealed class Context : IContext
