@@ -62,10 +62,10 @@ namespace Garverel.Reader.Core.Communication.Portation
                 {
                     Log.Info($"[{command.Address}] Sending command to reader. '{command.ToString()}' Command payload: '{command.Data.ToHexString()}'");
 
-                    _stream.Write(command.Bytes());
-                    // The flag is set only after the write succeeds, so a write timeout leaves
-                    // sending enabled and drops that command.
+                    // Cleared before the write, since the answer can come before the write
+                    // returns; a write timeout sets it again and drops that command.
                     _canSendCommand = false;
+                    _stream.Write(command.Bytes());
 
                     // Disposing the previous source prevents its timeout from re-enabling sending
                     // during the next command's wait.
@@ -81,6 +81,7 @@ namespace Garverel.Reader.Core.Communication.Portation
                 catch (TimeoutException)
                 {
                     Log.Info($"Timeout trying to write command bytes to stream. Command: {command}");
+                    _canSendCommand = true;
                 }
             }
         }
