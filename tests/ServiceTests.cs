@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using CardReader.Shared;
 using Garverel.Reader.Core;
 using Garverel.Reader.Core.Discovery;
@@ -13,13 +14,15 @@ using Xunit;
 namespace Garverel.Reader.Tests
 {
     /// <summary>
-    /// The service with a reader that has a card in slot 2, and the server that it connects to.
+    /// The service with a reader that has a card in slot 2, and the server that it connects to;
+    /// ready once the server has the card's id.
     /// </summary>
     public sealed class ServiceFixture : IDisposable
     {
-        private static readonly byte[] Key = Convert.FromBase64String("bAbU0qgmS+e8beQU0n6l6iPxo88ssGAxrbIU+JB/72o=");
+        internal static readonly byte[] Key = Convert.FromBase64String("bAbU0qgmS+e8beQU0n6l6iPxo88ssGAxrbIU+JB/72o=");
 
         internal readonly TestReaders Readers;
+        public readonly string ServiceEndpoint;
         private readonly GarverelCardReaderService _service;
         public readonly IRemotingServer Server = RemotingFactory.Create(Guid.NewGuid(), Key, TimeSpan.FromMinutes(1));
         private readonly BlockingCollection<PacketBase> _received = new BlockingCollection<PacketBase>();
@@ -35,12 +38,16 @@ namespace Garverel.Reader.Tests
                 return reader;
             });
             var serverEndpoint = $"tcp://127.0.0.1:{Wait.FreePort()}";
+            ServiceEndpoint = $"tcp://127.0.0.1:{Wait.FreePort()}";
             Server.PacketReceived += envelope => _received.Add(envelope.Packet);
             Server.Bind(serverEndpoint);
-            _service = new GarverelCardReaderService(RemotingFactory.Create(Guid.NewGuid(), Key, TimeSpan.FromMinutes(1)),
-                Readers, new RemoteServerSettings(serverEndpoint, $"tcp://127.0.0.1:{Wait.FreePort()}"),
-                new ReaderDiscoveryService(Readers, new[] { "any" }));
+            // Made off the test's synchronization context, as in the program: Rx's FromEvent
+            // would post its handlers to that context.
+            _service = Task.Run(() => new GarverelCardReaderService(RemotingFactory.Create(Guid.NewGuid(), Key, TimeSpan.FromMinutes(1)),
+                Readers, new RemoteServerSettings(serverEndpoint, ServiceEndpoint),
+                new ReaderDiscoveryService(Readers, new[] { "any" }))).Result;
             _service.Start();
+            Next<Status>(s => Card(s) != null);
         }
 
         public T Next<T>(Func<T, bool> match) where T : PacketBase
@@ -87,12 +94,23 @@ namespace Garverel.Reader.Tests
         }
 
         [Fact]
-        public void TheServerGetsTheReadersStatus()
+        public void APeerThatConnectsGetsTheReadersStatus()
         {
-            var card = _fixture.Card(_fixture.Next<Status>(s => _fixture.Card(s) != null));
-
-            Assert.Equal("Garverel Card Reader [2]", card.Name);
-            Assert.True(card.IsInserted);
+            var statuses = new BlockingCollection<Status>();
+            var peer = RemotingFactory.Create(Guid.NewGuid(), ServiceFixture.Key, TimeSpan.FromMinutes(1));
+            peer.PacketReceived += envelope => statuses.Add((Status)envelope.Packet);
+            peer.Connect(_fixture.ServiceEndpoint);
+            try
+            {
+                Assert.True(statuses.TryTake(out var status, TimeSpan.FromSeconds(15)));
+                var card = _fixture.Card(status);
+                Assert.Equal("Garverel Card Reader [2]", card.Name);
+                Assert.True(card.IsInserted);
+            }
+            finally
+            {
+                peer.Stop();
+            }
         }
 
         [Fact]
@@ -159,7 +177,6 @@ namespace Garverel.Reader.Tests
         {
             using (var fixture = new ServiceFixture())
             {
-                fixture.Next<Status>(s => fixture.Card(s) != null);
                 Assert.True(fixture.Readers.Built.TryPeek(out var reader));
 
                 fixture.Readers.Present = false;
