@@ -81,9 +81,8 @@ namespace Tacho.CardReader.Remoting
                 return;
             }
 
-            var payload = data.AsSpan(Math.Min(SignatureLength, data.Length));
             if (data.Length <= SignatureLength
-                || !CryptographicOperations.FixedTimeEquals(data.AsSpan(0, SignatureLength), HMACSHA256.HashData(_key, payload)))
+                || !CryptographicOperations.FixedTimeEquals(data.AsSpan(0, SignatureLength), HMACSHA256.HashData(_key, data.AsSpan(SignatureLength))))
             {
                 Log.Error($"{identity} - Message dropped: its signature does not match.");
                 return;
@@ -92,7 +91,7 @@ namespace Tacho.CardReader.Remoting
             Message message;
             try
             {
-                message = JsonSerializer.Deserialize<Message>(payload);
+                message = JsonSerializer.Deserialize<Message>(data.AsSpan(SignatureLength));
             }
             catch (JsonException e)
             {

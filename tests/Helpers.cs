@@ -31,7 +31,7 @@ namespace Garverel.Reader.Tests
         private readonly BlockingCollection<byte> _answers = new BlockingCollection<byte>();
         private volatile bool _closed;
 
-        public byte LastSlot { get; set; } = 4;
+        public const byte LastSlot = 4;
         public ConcurrentDictionary<byte, Dictionary<string, string>> Cards { get; } = new ConcurrentDictionary<byte, Dictionary<string, string>>();
         public ConcurrentQueue<string> Written { get; } = new ConcurrentQueue<string>();
         public int BytesToRead => _answers.Count;

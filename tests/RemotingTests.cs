@@ -9,7 +9,7 @@ namespace Garverel.Reader.Tests
 {
     public class RemotingTests
     {
-        private static readonly byte[] Key = Convert.FromBase64String("bAbU0qgmS+e8beQU0n6l6iPxo88ssGAxrbIU+JB/72o=");
+        private static readonly byte[] Key = ServiceFixture.Key;
 
         private sealed class Peer : IDisposable
         {
