@@ -33,6 +33,8 @@ namespace Jalterex.Remoting
                 return Helpers.CompletedTask;
             var completion = new TaskCompletionSource<byte>();
             _channel.Pipeline.AddFirst(new WaitForActiveHandler(completion, cancellationToken));
+            if (_channel.Active)
+                completion.TrySetResult(default);
             return completion.Task;
         }
 
@@ -83,9 +85,9 @@ namespace Jalterex.Remoting
 
             public override void ChannelRead(IChannelHandlerContext context, object message)
             {
-                if (message is IByteBuffer buffer && buffer.IsReadable(8))
+                if (message is IByteBuffer buffer)
                 {
-                    if (buffer.GetLong(buffer.ReaderIndex) != unchecked((long)ProtocolHandler.Prefix0))
+                    if (buffer.IsReadable(8) && buffer.GetLong(buffer.ReaderIndex) != unchecked((long)ProtocolHandler.Prefix0))
                     {
                         _ = context.Channel.CloseAsync();
                         return;
@@ -127,12 +129,13 @@ namespace Jalterex.Remoting
                 var buffer = new byte[16];
                 input.ReadBytes(buffer);
                 var identity = new Guid(buffer);
-                context.Channel.Pipeline.Remove(this);
                 context.Channel.Pipeline.AddLast(new MessageDecoder());
                 context.Channel.Pipeline.AddLast(new MessageReceiver(_connection));
                 context.Channel.Pipeline.AddLast(new IdleHandler());
                 context.Channel.Pipeline.AddLast(new ConnectionClosedHandler(_connection));
                 _connection.SetIdentity(identity);
+                // Removed last: the bytes that came after the handshake go on to the message decoder.
+                context.Channel.Pipeline.Remove(this);
             }
 
         }
@@ -140,13 +143,15 @@ namespace Jalterex.Remoting
         private sealed class MessageDecoder : ByteToMessageDecoder
         {
 
+            private const int MaxLength = 1 << 20;
+
             protected override void Decode(IChannelHandlerContext context, IByteBuffer input, List<object> output)
             {
                 input.MarkReaderIndex();
                 while (input.IsReadable(4))
                 {
                     var length = input.ReadInt();
-                    if (length < 0)
+                    if (length < 0 || length > MaxLength)
                     {
                         input.SkipBytes(input.ReadableBytes);
                         _ = context.CloseAsync();

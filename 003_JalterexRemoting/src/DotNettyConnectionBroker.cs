@@ -259,7 +259,7 @@ namespace Jalterex.Remoting
             }
             if (previous != null && previous != connection)
             {
-                NotifyDisconnected(connection, identity);
+                NotifyDisconnected(previous, identity);
                 previous.Initialized -= OnInitialized;
                 previous.Received -= OnReceived;
                 previous.Disconnected -= OnDisconnected;
@@ -291,7 +291,7 @@ namespace Jalterex.Remoting
             }
             if (previous != null && previous != connection)
             {
-                NotifyDisconnected(connection, identity);
+                NotifyDisconnected(previous, identity);
                 previous.Initialized -= OnInitialized;
                 previous.Received -= OnReceived;
                 previous.Disconnected -= OnDisconnected;
