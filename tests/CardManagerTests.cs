@@ -1,6 +1,8 @@
+using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Garverel.Reader.Core.Builders;
+using Garverel.Reader.Core.Communication.Portation;
 using Garverel.Reader.Core.Facades;
 using Xunit;
 
@@ -31,6 +33,18 @@ namespace Garverel.Reader.Tests
             Assert.All(states, s => Assert.True(s.IsInserted));
             var polled = _reader.Written.Where(w => w.EndsWith(":00:")).Select(w => w.Split(':')[0]).Distinct();
             Assert.Equal(new[] { "1", "2", "3", "4", "5" }, polled);
+        }
+
+        [Fact]
+        public async Task AnAddressThatGivesNoReplyEndsThePoll()
+        {
+            var poll = new CardInitializationService(new RecordingSender(), new FileReader(), new PacketListener(null, _reader))
+            {
+                ReplyTimeout = TimeSpan.FromMilliseconds(100)
+            };
+
+            var polled = Task.Run(poll.SendStatusRequestsAlt);
+            Assert.Same(polled, await Task.WhenAny(polled, Task.Delay(10000)));
         }
 
         [Fact]

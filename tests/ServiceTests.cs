@@ -27,7 +27,11 @@ namespace Garverel.Reader.Tests
         public readonly IRemotingServer Server = RemotingFactory.Create(Guid.NewGuid(), Key, TimeSpan.FromMinutes(1));
         private readonly BlockingCollection<PacketBase> _received = new BlockingCollection<PacketBase>();
 
-        public ServiceFixture()
+        public ServiceFixture() : this(true)
+        {
+        }
+
+        internal ServiceFixture(bool readerPresent)
         {
             Readers = new TestReaders(() =>
             {
@@ -36,7 +40,7 @@ namespace Garverel.Reader.Tests
                 reader.Cards[2]["0088000004DEADBEEF00"] = "6120";
                 reader.Cards[2]["00C0000020"] = new string('C', 64) + "9000";
                 return reader;
-            });
+            }) { Present = readerPresent };
             var serverEndpoint = $"tcp://127.0.0.1:{Wait.FreePort()}";
             ServiceEndpoint = $"tcp://127.0.0.1:{Wait.FreePort()}";
             Server.PacketReceived += envelope => _received.Add(envelope.Packet);
@@ -47,7 +51,10 @@ namespace Garverel.Reader.Tests
                 Readers, new RemoteServerSettings(serverEndpoint, ServiceEndpoint),
                 new ReaderDiscoveryService(Readers, new[] { "any" }))).Result;
             _service.Start();
-            Next<Status>(s => Card(s) != null);
+            if (readerPresent)
+            {
+                Next<Status>(s => Card(s) != null);
+            }
         }
 
         public T Next<T>(Func<T, bool> match) where T : PacketBase
@@ -170,6 +177,20 @@ namespace Garverel.Reader.Tests
 
             Assert.Equal(ConnectError.None, _fixture.Next<Connected>(c => c.Imei == 4).Error);
             _fixture.Send(new Release { CompanyId = 42, Imei = 4 });
+        }
+
+        [Fact]
+        public void PacketsThatComeBeforeAnyReaderIsFoundFindNoCard()
+        {
+            using (var fixture = new ServiceFixture(false))
+            {
+                fixture.Send(new UpdateCardCompany { Items = new List<CardCompany>() });
+                fixture.Send(new Release { CompanyId = 42, Imei = 5 });
+                fixture.Send(new Connect { CompanyId = 42, Imei = 5 });
+                Assert.Equal(ConnectError.NoCard, fixture.Next<Connected>(c => c.Imei == 5).Error);
+                fixture.Send(new Transmit { CompanyId = 42, Imei = 5, Apdu = Convert.FromHexString("00A4020C020002") });
+                Assert.Equal(TransmitError.NoCard, fixture.Next<TransmitResponse>(t => t.Imei == 5).Error);
+            }
         }
 
         [Fact]

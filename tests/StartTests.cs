@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Specialized;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Xml.Linq;
+using Garverel.Reader.Core.Extensions;
 using Xunit;
 
 namespace Garverel.Reader.Tests
@@ -54,6 +56,16 @@ namespace Garverel.Reader.Tests
                 Assert.NotEqual(0, process.ExitCode);
                 Assert.Contains($"\"{key}\"", await error);
             }
+        }
+
+        [Fact]
+        public void AMessageWindowIsATimeSpanOrABareNumberOfMilliseconds()
+        {
+            var settings = new NameValueCollection { ["remoting:message-window"] = "500" };
+            Assert.Equal(TimeSpan.FromMilliseconds(500), settings.GetTimeSpan("remoting:message-window"));
+
+            settings["remoting:message-window"] = "00:01:30";
+            Assert.Equal(TimeSpan.FromSeconds(90), settings.GetTimeSpan("remoting:message-window"));
         }
 
         [Fact]

@@ -11,7 +11,7 @@ namespace Garverel.Reader.Core.Discovery
     /// </summary>
     public class PnpDeviceFinder : IPnpDeviceFinder
     {
-        private static readonly ILog Log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().GetType());
+        private static readonly ILog Log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 
 
         public IEnumerable<string> FindPnpDevices(IEnumerable<string> deviceIds)

@@ -13,7 +13,7 @@ namespace Garverel.Reader.Core.Discovery
     {
         private readonly IPnpDeviceFinder _pnpDeviceFinder;
         private readonly IEnumerable<string> _hardwareIds;
-        private static readonly ILog Log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().GetType());
+        private static readonly ILog Log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 
         private Thread _listenerThread;
         public event Action<string> OnDeviceDiscovered;
@@ -51,6 +51,8 @@ namespace Garverel.Reader.Core.Discovery
                 }
             });
             _listenerThread.Name = "Port_discovery_thread";
+            // A background thread, so a search that finds no port does not keep the process alive.
+            _listenerThread.IsBackground = true;
             _listenerThread.Start();
            
         }

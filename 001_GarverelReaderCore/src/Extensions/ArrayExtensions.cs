@@ -50,16 +50,16 @@ namespace Garverel.Reader.Core.Extensions
                 return null;
             }
 
-            TimeSpan result;
-            if (TimeSpan.TryParse(value, System.Globalization.CultureInfo.InvariantCulture, out result))
-            {
-                return result;
-            }
-
             int number;
             if (int.TryParse(value, out number))
             {
                 return TimeSpan.FromMilliseconds(number);
+            }
+
+            TimeSpan result;
+            if (TimeSpan.TryParse(value, System.Globalization.CultureInfo.InvariantCulture, out result))
+            {
+                return result;
             }
 
             return null;

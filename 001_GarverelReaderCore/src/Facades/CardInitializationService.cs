@@ -24,6 +24,8 @@ namespace Garverel.Reader.Core.Facades
         private readonly IPacketListener _packetListener;
         private readonly IFileReader _fileReader;
 
+        public TimeSpan ReplyTimeout { get; set; } = TimeSpan.FromSeconds(20);
+
         public CardInitializationService(ICommandSender commandSender, IFileReader fileReader, IPacketListener packetListener)
         {
             _commandSender = commandSender;
@@ -32,7 +34,8 @@ namespace Garverel.Reader.Core.Facades
         }
 
         /// <summary>
-        /// Blocks the calling thread on each reply, walking addresses 1 to 240 in order.
+        /// Blocks the calling thread on each reply, walking addresses 1 to 240 in order; an address
+        /// that gives no reply within ReplyTimeout ends the poll.
         /// </summary>
         public void SendStatusRequestsAlt()
         {
@@ -40,11 +43,18 @@ namespace Garverel.Reader.Core.Facades
             {
                 var tcs = new TaskCompletionSource<IPacket>();
 
-                // A handler is added for every attempt and never removed, so handlers build up on
-                // the listener.
-                _packetListener.OnPacketReceived += packet => { tcs.TrySetResult(packet); };
+                // A handler is added for every attempt and removed once it is waited out.
+                OnPacketReceivedEventHandler handler = packet => { tcs.TrySetResult(packet); };
+                _packetListener.OnPacketReceived += handler;
 
                 _commandSender.EnqueueStatusRequestCommand(address);
+
+                var replied = tcs.Task.Wait(ReplyTimeout);
+                _packetListener.OnPacketReceived -= handler;
+                if (!replied)
+                {
+                    break;
+                }
 
                 var packet = tcs.Task.Result;
 

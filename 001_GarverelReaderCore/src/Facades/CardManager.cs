@@ -19,7 +19,7 @@ namespace Garverel.Reader.Core.Facades
     /// </summary>
     public class CardManager : ICardManager
     {
-        public static readonly ILog Log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().GetType());
+        public static readonly ILog Log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
         /// <summary>
         /// Keyed by packet address; always read through ToArray snapshots because the packet
         /// listener mutates it from another thread.

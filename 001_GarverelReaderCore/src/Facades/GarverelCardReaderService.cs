@@ -135,6 +135,8 @@ namespace Garverel.Reader.Core.Facades
         public void Dispose()
         {            
             _statusUpdateSubscription?.Dispose();
+            _readerDiscoveryService.OnDeviceDiscovered -= StartServices;
+            wrapedSerialPort?.Dispose();
         }
 
         /// <summary>
@@ -164,7 +166,8 @@ namespace Garverel.Reader.Core.Facades
 
         private async Task OnConnect(Guid envelopeIdentity, Connect connect)
         {
-            var atr = await _cardManager.Connect(connect.CompanyId, connect.Imei);
+            // Until discovery has built the card manager there is no card to claim.
+            var atr = _cardManager == null ? null : await _cardManager.Connect(connect.CompanyId, connect.Imei);
 
             if (atr != null)
             {
@@ -183,7 +186,7 @@ namespace Garverel.Reader.Core.Facades
 
         private async Task OnTransmit(Guid envelopeIdentity, Transmit transmit)
         {
-            var response = await _cardManager.Transfer(transmit.CompanyId, transmit.Imei, transmit.Apdu);
+            var response = _cardManager == null ? null : await _cardManager.Transfer(transmit.CompanyId, transmit.Imei, transmit.Apdu);
 
             if (response != null)
             {
@@ -202,7 +205,7 @@ namespace Garverel.Reader.Core.Facades
 
         private void OnRelease(Release release)
         {
-            _cardManager.Release(release.CompanyId, release.Imei);
+            _cardManager?.Release(release.CompanyId, release.Imei);
             StatusChanged();
         }
 
@@ -218,7 +221,7 @@ namespace Garverel.Reader.Core.Facades
                 .GroupBy(x => x.Id, x => x.CompanyId, (id, values) => new { Id = id, CompanyId = values.First() })
                 .ToDictionary(x => x.Id, x => x.CompanyId);
 
-            _cardManager.UpdateCompany(cardCompanyDictionary);
+            _cardManager?.UpdateCompany(cardCompanyDictionary);
             StatusChanged();
         }
     }

@@ -111,46 +111,46 @@ namespace Garverel.Reader.Core.Models
 
         public Task<IPacket> GetAtr()
         {
-            // The in-progress check runs outside the card lock, so two simultaneous callers can
-            // both pass it.
-            if (_operationHandler != null && !_operationHandler.IsFinished)
-            {
-                throw new InvalidOperationException("An operation is already in progress.");
-            }
-
+            // The in-progress check and the new operation share the card lock, so of two
+            // simultaneous callers only one starts an operation.
             lock (_cardLock)
             {
+                if (_operationHandler != null && !_operationHandler.IsFinished)
+                {
+                    throw new InvalidOperationException("An operation is already in progress.");
+                }
+
                 if (!_smartCard.IsInserted || !_smartCard.IsInitialized)
                 {
-                    // Returns null instead of a task when no initialized card is present, so
-                    // callers must check for null.
-                    return null;
+                    // Answers no packet when no initialized card is present, so callers must
+                    // check the packet for null.
+                    return Task.FromResult<IPacket>(null);
                 }
+
+                _operationHandler = _operationHandlerFactory.MakeAtrOperation(_smartCard.Address);
+
+                return _operationHandler.Start();
             }
-
-            _operationHandler = _operationHandlerFactory.MakeAtrOperation(_smartCard.Address);
-
-            return _operationHandler.Start();
         }
 
         public Task<IPacket> TransmitApdu(byte[] payload)
         {
-            if (_operationHandler != null && !_operationHandler.IsFinished)
-            {
-                throw new InvalidOperationException("An operation is already in progress.");
-            }
-
             lock (_cardLock)
             {
+                if (_operationHandler != null && !_operationHandler.IsFinished)
+                {
+                    throw new InvalidOperationException("An operation is already in progress.");
+                }
+
                 if (!_smartCard.IsInserted || !_smartCard.IsInitialized)
                 {
-                    return null;
+                    return Task.FromResult<IPacket>(null);
                 }
+
+                _operationHandler = _operationHandlerFactory.MakeApduOperation(_smartCard.Address, payload);
+
+                return _operationHandler.Start();
             }
-
-            _operationHandler = _operationHandlerFactory.MakeApduOperation(_smartCard.Address, payload);
-
-            return _operationHandler.Start();
         }
 
         public ReaderState GetState()

@@ -35,9 +35,10 @@ namespace Garverel.Reader.Core.Communication.Operations
         {
             _taskCompletionSource = new TaskCompletionSource<IPacket>();
 
-            // The token source is never disposed and cancels after Timeout, 20 s by default, even
-            // if a response already arrived.
+            // The token source cancels after Timeout, 20 s by default, and is disposed once the
+            // task completes, so its timer ends with the operation.
             var timeoutCancellationTokenSource = new CancellationTokenSource(Timeout);
+            _taskCompletionSource.Task.ContinueWith(_ => timeoutCancellationTokenSource.Dispose());
 
             // Cancel after completion is harmless because TrySetCanceled does nothing on a
             // finished task.

@@ -17,7 +17,7 @@ namespace Garverel.Reader.Core.Communication.Portation
     /// </summary>
     public class CommandSender : ICommandSender, IDisposable
     {
-        private static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().GetType());
+        private static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private readonly Wrapers.IStream _stream;
         private readonly ICommandBuilder _commandBuilder;
         private readonly ConcurrentQueue<IPacket> _packetQueue;
@@ -140,7 +140,10 @@ namespace Garverel.Reader.Core.Communication.Portation
         public void Cancel()
         {
             _isCancelled = true;
-            _senderThread.Join();
+            if (_senderThread.IsAlive)
+            {
+                _senderThread.Join();
+            }
         }
 
         public void Dispose()

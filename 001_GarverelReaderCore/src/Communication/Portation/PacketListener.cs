@@ -14,7 +14,7 @@ namespace Garverel.Reader.Core.Communication.Portation
     {
         public event OnPacketReceivedEventHandler OnPacketReceived;
 
-        private static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().GetType());
+        private static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private readonly IPacketReader _packetReader;
         private readonly Wrapers.IStream _stream;
         private bool _isCancelled;
