@@ -17,7 +17,7 @@ namespace Garverel.Reader.Tests
     {
         private static Process Start(Action<XElement> changeSettings)
         {
-            var program = AppContext.BaseDirectory.Replace("/tests/bin/", "/001_GarverelReaderCore/bin/");
+            var program = AppContext.BaseDirectory.Replace("/tests/bin/", "/Garverel.Reader.Core/bin/");
             var folder = Directory.CreateTempSubdirectory().FullName;
             foreach (var file in Directory.GetFiles(program))
             {
