@@ -43,7 +43,7 @@ namespace Garverel.Reader.Tests
                 ReplyTimeout = TimeSpan.FromMilliseconds(100)
             };
 
-            var polled = Task.Run(poll.SendStatusRequestsAlt);
+            var polled = Task.Run(poll.SendStatusRequests);
             Assert.Same(polled, await Task.WhenAny(polled, Task.Delay(10000)));
         }
 

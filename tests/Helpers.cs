@@ -87,7 +87,7 @@ namespace Garverel.Reader.Tests
         {
             var payload = Convert.FromHexString(data);
             var frame = new byte[] { 0x55, address, (byte)payload.Length, instruction }.Concat(payload).Append((byte)0).ToArray();
-            frame[frame.Length - 1] = ChecksumCalculator.CalculcateChecksum(frame);
+            frame[frame.Length - 1] = ChecksumCalculator.CalculateChecksum(frame);
             lock (_answers)
             {
                 foreach (var b in frame)

@@ -22,7 +22,7 @@ namespace Garverel.Reader.Core.Builders
                 0x00
             };
 
-            var checksum = ChecksumCalculator.CalculcateChecksum(bytes);
+            var checksum = ChecksumCalculator.CalculateChecksum(bytes);
             bytes[4] = checksum;
 
             return new Packet(bytes[0], bytes[1], bytes[2], bytes[3], new byte[0], bytes[4]);
@@ -42,7 +42,7 @@ namespace Garverel.Reader.Core.Builders
                 0x00
             };
 
-            var checksum = ChecksumCalculator.CalculcateChecksum(bytes);
+            var checksum = ChecksumCalculator.CalculateChecksum(bytes);
             bytes[4] = checksum;
 
             return new Packet(bytes[0], bytes[1], bytes[2], bytes[3], new byte[0], bytes[4]);
@@ -75,9 +75,9 @@ namespace Garverel.Reader.Core.Builders
             // for the checksum.
             CopyToPacket(bytes, payload);
 
-            var checksum = ChecksumCalculator.CalculcateChecksum(bytes);
+            var checksum = ChecksumCalculator.CalculateChecksum(bytes);
             // Computed while the last byte is still zero, so it equals the value captured above.
-            bytes[bytes.Length - 1] = ChecksumCalculator.CalculcateChecksum(bytes);
+            bytes[bytes.Length - 1] = ChecksumCalculator.CalculateChecksum(bytes);
 
             return new Packet(bytes[0], bytes[1], bytes[2], bytes[3], payload, checksum);
         }

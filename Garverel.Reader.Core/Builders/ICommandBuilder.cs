@@ -9,8 +9,8 @@ namespace Garverel.Reader.Core.Builders
         /// Both payload-less overloads produce five-byte frames; the payload overload rejects more
         /// than 251 bytes.
         /// </summary>
-        IPacket CreateCommand(InstructionCode instructionByte, byte address);
-        IPacket CreateCommand(InstructionCode instructionByte, byte address, byte[] payload);
+        IPacket CreateCommand(InstructionCode instructionCode, byte address);
+        IPacket CreateCommand(InstructionCode instructionCode, byte address, byte[] payload);
         IPacket CreateCommand(byte instructionCode, byte address);
     }
 }

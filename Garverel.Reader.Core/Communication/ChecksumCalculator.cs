@@ -6,7 +6,7 @@ namespace Garverel.Reader.Core.Communication
         /// Returns the two's-complement of the byte sum so the whole packet sums to 0 mod 256; e.g.
         /// bytes summing to 300 give 212.
         /// </summary>
-        public static byte CalculcateChecksum(byte[] bytes)
+        public static byte CalculateChecksum(byte[] bytes)
         {
             int sum = 0;
 
@@ -19,9 +19,9 @@ namespace Garverel.Reader.Core.Communication
         }
 
         /// <summary>
-        /// Returns true when the sum is not zero mod 256, so callers negate it.
+        /// Returns true when the sum is not zero mod 256, that is, when the checksum does not match.
         /// </summary>
-        public static bool IsValidPacket(byte[] bytes)
+        public static bool IsInvalidPacket(byte[] bytes)
         {
             int sum = 0;
 

@@ -60,9 +60,7 @@ namespace Garverel.Reader.Core.Communication
                 return Result.Fail($"Specified packet length '{length}' does not match actual packet length '{bytes.Length}'.");
             }
 
-            // IsValidPacket is true for a nonzero sum, so a zero sum here means the checksum
-            // matches.
-            if (!ChecksumCalculator.IsValidPacket(bytes))
+            if (!ChecksumCalculator.IsInvalidPacket(bytes))
             {
                 return Result.Ok();
             }

@@ -35,9 +35,9 @@ namespace Garverel.Reader.Core.Discovery
 
                             if (lastIndexOfOpenBracket >= 0 && lastIndexOfCloseBracket >= 0 && lastIndexOfCloseBracket >= lastIndexOfOpenBracket)
                             {
-                                string caption = captionValue.Substring(lastIndexOfOpenBracket + 1, (lastIndexOfCloseBracket - lastIndexOfOpenBracket - 1));
+                                string portName = captionValue.Substring(lastIndexOfOpenBracket + 1, (lastIndexOfCloseBracket - lastIndexOfOpenBracket - 1));
                                 // A set, so a port matched by several ids is reported once.
-                                ports.Add(caption);
+                                ports.Add(portName);
                             }
                         }
                     }

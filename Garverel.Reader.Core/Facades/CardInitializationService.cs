@@ -37,7 +37,7 @@ namespace Garverel.Reader.Core.Facades
         /// Blocks the calling thread on each reply, walking addresses 1 to 240 in order; an address
         /// that gives no reply within ReplyTimeout ends the poll.
         /// </summary>
-        public void SendStatusRequestsAlt()
+        public void SendStatusRequests()
         {
             for (byte address = ValidAddressMin; address <= ValidAddressMax; address++)
             {

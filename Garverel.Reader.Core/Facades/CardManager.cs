@@ -136,7 +136,7 @@ namespace Garverel.Reader.Core.Facades
             });
             // Runs after the listener is started, because the status poll waits for replies the
             // listener delivers.
-            _cardInitializationService.SendStatusRequestsAlt();
+            _cardInitializationService.SendStatusRequests();
         }
 
         public async Task<byte[]> Connect(int companyId, ulong imei)

@@ -12,7 +12,7 @@ namespace Garverel.Reader.Core.Facades
         /// </summary>
         Task RetrieveAndSetIdAsync(ICardAgent cardAgent);
 
-        void SendStatusRequestsAlt();
+        void SendStatusRequests();
         /// <summary>
         /// Raised after an id has been read and set.
         /// </summary>

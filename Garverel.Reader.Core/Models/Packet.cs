@@ -43,25 +43,25 @@ namespace Garverel.Reader.Core.Models
         /// </summary>
         public byte[] Bytes()
         {
-            byte[] payload = new byte[5 + Length];
+            byte[] bytes = new byte[5 + Length];
 
-            payload[0] = Sync;
-            payload[1] = Address;
-            payload[2] = Length;
-            payload[3] = Instruction;
+            bytes[0] = Sync;
+            bytes[1] = Address;
+            bytes[2] = Length;
+            bytes[3] = Instruction;
 
             int i = 0, j = 4;
 
             while (i < Length)
             {
-				payload[j] = Data[i];
+				bytes[j] = Data[i];
 				++i;
 				++j;
             }
 
-            payload[4 + Length] = Checksum;
+            bytes[4 + Length] = Checksum;
 
-            return payload;
+            return bytes;
         }
 
         public override string ToString()
