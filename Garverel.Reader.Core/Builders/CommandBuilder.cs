@@ -22,8 +22,7 @@ namespace Garverel.Reader.Core.Builders
                 0x00
             };
 
-            var checksum = ChecksumCalculator.CalculateChecksum(bytes);
-            bytes[4] = checksum;
+            bytes[4] = ChecksumCalculator.CalculateChecksum(bytes);
 
             return new Packet(bytes[0], bytes[1], bytes[2], bytes[3], new byte[0], bytes[4]);
         }
@@ -42,8 +41,7 @@ namespace Garverel.Reader.Core.Builders
                 0x00
             };
 
-            var checksum = ChecksumCalculator.CalculateChecksum(bytes);
-            bytes[4] = checksum;
+            bytes[4] = ChecksumCalculator.CalculateChecksum(bytes);
 
             return new Packet(bytes[0], bytes[1], bytes[2], bytes[3], new byte[0], bytes[4]);
         }
@@ -76,8 +74,7 @@ namespace Garverel.Reader.Core.Builders
             CopyToPacket(bytes, payload);
 
             var checksum = ChecksumCalculator.CalculateChecksum(bytes);
-            // Computed while the last byte is still zero, so it equals the value captured above.
-            bytes[bytes.Length - 1] = ChecksumCalculator.CalculateChecksum(bytes);
+            bytes[bytes.Length - 1] = checksum;
 
             return new Packet(bytes[0], bytes[1], bytes[2], bytes[3], payload, checksum);
         }

@@ -30,13 +30,12 @@ namespace Garverel.Reader.Core.Communication
                 return Result.Fail($"Packet header contains {(headerBytes.Length > 4 ? "more" : "less")} than 4 bytes.");
             }
 
-            // 85 (0x55) is the required sync byte.
-            if (headerBytes[0] != 85)
+            if (headerBytes[0] != CardReaderConstants.SyncByte)
             {
                 return Result.Fail("Packet Sync byte is invalid.");
             }
 
-            if (headerBytes[1] > 240)
+            if (headerBytes[1] > CardReaderConstants.MaxCardAddresses)
             {
                 return Result.Fail("Packet address cannot be higher than 240.");
             }

@@ -18,7 +18,7 @@ namespace Garverel.Reader.Core.Facades
         private static readonly byte[] ReadIcFile    = { 0x00, 0xb0, 0x00, 0x00, 0x08 };
 
         private const byte ValidAddressMin = 1;
-        private const byte ValidAddressMax = 240;
+        private const byte ValidAddressMax = CardReaderConstants.MaxCardAddresses;
 
         private readonly ICommandSender _commandSender;        
         private readonly IPacketListener _packetListener;

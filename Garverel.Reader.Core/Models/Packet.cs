@@ -66,7 +66,7 @@ namespace Garverel.Reader.Core.Models
 
         public override string ToString()
         {
-            return $"Address:{Address} StatusResponseCode:{StatusResponseCode.ToString()} InstructionCode:{InstructionCode}";
+            return $"Address:{Address} StatusResponseCode:{StatusResponseCode} InstructionCode:{InstructionCode}";
         }
     }
 }

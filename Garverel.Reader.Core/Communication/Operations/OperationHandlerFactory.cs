@@ -1,6 +1,5 @@
 using Garverel.Reader.Core.Builders;
 using Garverel.Reader.Core.Communication.Portation;
-using Garverel.Reader.Core.Communication.Operations;
 using Garverel.Reader.Core.Communication.StatusCodes;
 
 namespace Garverel.Reader.Core.Communication.Operations
@@ -24,9 +23,7 @@ namespace Garverel.Reader.Core.Communication.Operations
             // ATR is requested by resetting the card at the given slot address.
             var atrCommand = _commandBuilder.CreateCommand(InstructionCode.ResetCard, address);
 
-            var operation = new OperationHandler(_commandSender, atrCommand);
-
-            return operation;
+            return new OperationHandler(_commandSender, atrCommand);
         }
 
         public IOperationHandler MakeApduOperation(byte address, byte[] payload)

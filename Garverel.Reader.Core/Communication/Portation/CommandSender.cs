@@ -18,7 +18,7 @@ namespace Garverel.Reader.Core.Communication.Portation
     public class CommandSender : ICommandSender, IDisposable
     {
         private static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
-        private readonly Wrapers.IStream _stream;
+        private readonly IStream _stream;
         private readonly ICommandBuilder _commandBuilder;
         private readonly ConcurrentQueue<IPacket> _packetQueue;
         private readonly Thread _senderThread;
@@ -32,7 +32,7 @@ namespace Garverel.Reader.Core.Communication.Portation
 
         public TimeSpan ResponseTimeoutPeriod { get; set; } = TimeSpan.FromSeconds(5);
 
-        public CommandSender(Wrapers.IStream stream, ICommandBuilder commandBuilder)
+        public CommandSender(IStream stream, ICommandBuilder commandBuilder)
         {
             _stream = stream;
             _commandBuilder = commandBuilder;
@@ -60,7 +60,7 @@ namespace Garverel.Reader.Core.Communication.Portation
 
                 try
                 {
-                    Log.Info($"[{command.Address}] Sending command to reader. '{command.ToString()}' Command payload: '{command.Data.ToHexString()}'");
+                    Log.Info($"[{command.Address}] Sending command to reader. '{command}' Command payload: '{command.Data.ToHexString()}'");
 
                     // Cleared before the write, since the answer can come before the write
                     // returns; a write timeout sets it again and drops that command.
@@ -106,7 +106,7 @@ namespace Garverel.Reader.Core.Communication.Portation
                 throw new InvalidOperationException("Sender thread is not started.");
             }
             
-            Log.Info($"[{command.Address}] Enqueued command. '{command.ToString()}' Command payload: '{command.Data.ToHexString()}'");
+            Log.Info($"[{command.Address}] Enqueued command. '{command}' Command payload: '{command.Data.ToHexString()}'");
             _packetQueue.Enqueue(command);
         }
 
@@ -119,7 +119,7 @@ namespace Garverel.Reader.Core.Communication.Portation
 
             var statusRequestCommand = _commandBuilder.CreateCommand(InstructionCode.StatusRequest, address);
 
-            Log.Info($"[{statusRequestCommand.Address}] Enqueued status request command. {statusRequestCommand.ToString()}");
+            Log.Info($"[{statusRequestCommand.Address}] Enqueued status request command. {statusRequestCommand}");
             _packetQueue.Enqueue(statusRequestCommand);
         }
 

@@ -16,11 +16,11 @@ namespace Garverel.Reader.Core.Communication.Portation
 
         private static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private readonly IPacketReader _packetReader;
-        private readonly Wrapers.IStream _stream;
+        private readonly IStream _stream;
         private bool _isCancelled;
         private bool _isStarted;
 
-        public PacketListener(IPacketReader packetReader, Wrapers.IStream stream)
+        public PacketListener(IPacketReader packetReader, IStream stream)
         {
             _packetReader = packetReader;
             _stream = stream;
