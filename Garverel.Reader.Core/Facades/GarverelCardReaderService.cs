@@ -19,7 +19,7 @@ namespace Garverel.Reader.Core.Facades
     /// </summary>
     public class GarverelCardReaderService : ICardReaderService, IDisposable
     {
-        private static readonly ILog Log = LogManager.GetLogger<GarverelServicesConfigModule>();
+        private static readonly ILog Log = LogManager.GetLogger<GarverelCardReaderService>();
 
         private readonly IRemotingServer              _remotingServer;
         private readonly ICardManagerBuilder          _cardManagerBuilder;
